@@ -162,7 +162,7 @@ public class JobTests : PluginTest
             "关闭 (ESC)",
         }, GUI.Drawn);
 
-        Play("wake");
+        Play("wake", "die");
         Assert.Empty(GUI.Drawn);
     }
 

@@ -65,6 +65,7 @@ public class RuleTests : PluginTest
     }
 
     [Theory]
+    [InlineData("ground on bob's side only", "(3.23, 1.00, 1.77)")]
     [InlineData("no ground", "(2.50, 1.00, 0.00)")]
     [InlineData("boxed in", "(5.00, 1.25, 0.00)")]
     [InlineData("no torso", "(5.00, 3.00, 0.00)")]
@@ -74,6 +75,9 @@ public class RuleTests : PluginTest
         Character bob = Host.Spawn("bob", Bob);
         switch (world)
         {
+            case "ground on bob's side only":
+                Physics.Boxes[0] = (new Vector3(3f, -1f, -9f), new Vector3(9f, 0f, 9f));
+                break;
             case "no ground":
                 Physics.Boxes.Clear();
                 break;
