@@ -16,7 +16,6 @@ public sealed record ConfigDefinition(string Section, string Key);
 
 public abstract class ConfigEntryBase
 {
-    internal ConfigDefinition Definition;
     internal string Description;
 
     internal abstract string Serialized { get; set; }
@@ -62,7 +61,7 @@ public class ConfigFile
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
     {
         ConfigDefinition definition = new ConfigDefinition(section, key);
-        ConfigEntry<T> entry = new ConfigEntry<T> { Definition = definition, Description = description, Value = defaultValue };
+        ConfigEntry<T> entry = new ConfigEntry<T> { Description = description, Value = defaultValue };
         if (_unbound.Remove(definition, out string text))
         {
             entry.Serialized = text;

@@ -17,7 +17,6 @@ namespace SelfResurrectionFix.Tests;
 
 public class JobTests : PluginTest
 {
-    private static readonly Vector3 Bob = new Vector3(5f, 1f, 0f);
     private static readonly Lazy<Type> LegacyHost = new Lazy<Type>(() => DefineMod("SelfResurrection.Plugin", typeof(LegacyUpdates).GetMethod(nameof(LegacyUpdates.Run))));
 
     public static class LegacyUpdates

@@ -20,6 +20,9 @@ public abstract class PluginTest : IDisposable
     protected readonly StringWriter Log = new StringWriter();
     protected Host Game;
 
+    /// <summary>Where the teammate bob stands, 5 m from the local player.</summary>
+    protected static readonly Vector3 Bob = new Vector3(5f, 1f, 0f);
+
     protected PluginTest()
     {
         Paths.ConfigPath = Directory.CreateTempSubdirectory("srf-").FullName;

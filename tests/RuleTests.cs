@@ -12,8 +12,6 @@ namespace SelfResurrectionFix.Tests;
 
 public class RuleTests : PluginTest
 {
-    private static readonly Vector3 Bob = new Vector3(5f, 1f, 0f);
-
     [Theory]
     [InlineData("missing", true, true, "本地角色尚未加载")]
     [InlineData("fullyPassedOut", true, true, "<b>复活自己</b>")]
@@ -61,7 +59,7 @@ public class RuleTests : PluginTest
         me.data.dead = false;
         ReviveLogic.ReviveTo(bob);
         Assert.Equal("当前状态无法复活", Plugin.HintText);
-        Assert.Equal(new Vector3(0f, 1f, 0f).ToString(), me.VirtualCenter.ToString());
+        Assert.Equal("(0.00, 1.00, 0.00)", me.VirtualCenter.ToString());
     }
 
     [Theory]
