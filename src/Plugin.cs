@@ -104,7 +104,9 @@ public class Plugin : BaseUnityPlugin
         // 清理旧版本遗留在磁盘上的配置键，以免误导用户。
         try
         {
+            Config.Bind("Revive", "ExtraHeightOffset", 0f, string.Empty);   // Remove 只认已绑定的键
             Config.Remove(new ConfigDefinition("Revive", "ExtraHeightOffset"));
+            Config.Save();
         }
         catch (System.Exception ex)
         {

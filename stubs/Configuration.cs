@@ -1,7 +1,7 @@
 /*
  * Stand-in for BepInEx's config classes, as a small working replacement. The file holds
  * "[Section]" blocks of "# description" and "Key = Value" lines. Keys read from the file that are
- * not bound are kept and written back until they are removed. Values convert with the invariant
+ * not bound are kept and written back until they are bound. Values convert with the invariant
  * culture: enums by name, float, bool.
  */
 using System.Collections.Generic;
@@ -129,11 +129,9 @@ public class ConfigFile
         File.WriteAllText(ConfigFilePath, text.ToString());
     }
 
-    /// <summary>Drops the key, bound or only read from the file, and writes the file again.</summary>
+    /// <summary>Drops a bound entry; keys only read from the file stay, and nothing is written.</summary>
     public bool Remove(ConfigDefinition key)
     {
-        bool removed = _entries.Remove(key) | _unbound.Remove(key);
-        Save();
-        return removed;
+        return _entries.Remove(key);
     }
 }
