@@ -74,7 +74,7 @@ internal static class ReviveLogic
             return;
         }
 
-        PhotonView pv = ((MonoBehaviourPun)local).photonView;
+        PhotonView pv = local.photonView;
         if (pv == null)
         {
             Plugin.Hint("无法获取 PhotonView", isError: true);
