@@ -174,13 +174,13 @@ namespace SelfResurrectionFix
             // anything else.
             var hintStyle = new GUIStyle(GUI.skin.label) { fontSize = 32, fontStyle = FontStyle.Bold };
             Color hintColor = isError ? new Color(1f, 0.5f, 0.5f) : new Color(0.6f, 1f, 0.6f);
-            Color shadow = GUI.color;
+            Color oldColor = GUI.color;
             GUI.color = Color.black;
             GUI.Label(new Rect(22f, 22f, 1200f, 60f), text, hintStyle);
             GUI.Label(new Rect(18f, 18f, 1200f, 60f), text, hintStyle);
             GUI.color = hintColor;
             GUI.Label(new Rect(20f, 20f, 1200f, 60f), text, hintStyle);
-            GUI.color = shadow;
+            GUI.color = oldColor;
         }
 
         /// <summary>
