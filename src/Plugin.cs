@@ -174,8 +174,8 @@ public class Plugin : BaseUnityPlugin
         // 优先使用程序集的 InformationalVersion；没有该属性时回退到 BepInPlugin 常量 Version。
         try
         {
-            System.Reflection.AssemblyInformationalVersionAttribute attr =
-                typeof(Plugin).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>();
+            AssemblyInformationalVersionAttribute attr =
+                typeof(Plugin).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
             if (attr != null && !string.IsNullOrWhiteSpace(attr.InformationalVersion))
             {
                 return attr.InformationalVersion;
