@@ -142,14 +142,12 @@ namespace SelfResurrectionFix
                 if (!IsSane(pos)) return desc;
 
                 desc += $"  H:{pos.y:F0}m";
+                Vector3 localPos = local.VirtualCenter;
+                // Distance is left out when the local position is invalid, but the height is
+                // kept.
+                if (IsSane(localPos))
                 {
-                    Vector3 localPos = local.VirtualCenter;
-                    // Distance is left out when the local position is invalid, but the height is
-                    // kept.
-                    if (IsSane(localPos))
-                    {
-                        desc += $"  距离:{Vector3.Distance(localPos, pos):F0}m";
-                    }
+                    desc += $"  距离:{Vector3.Distance(localPos, pos):F0}m";
                 }
             }
             catch { }
